@@ -136,7 +136,7 @@ namespace Encore.PatientDeviceMessage.BC
                 }
 
                 //For Custom message, validate the custom message length, non 8-bit
-               if (message.MessageType == MessageType.Custom)
+               if (message.MessageType == MessageType.CustomMessage)
                 {
                     // Text that is null, empty or only whitespace is treated as empty.
                     if (string.IsNullOrEmpty(message.MessageText) || message.MessageText.Trim().Length == 0)

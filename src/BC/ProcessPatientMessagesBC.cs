@@ -102,7 +102,7 @@ namespace Encore.PatientDeviceMessage.BC
 
                 //Get List of CustomMessage from Message Set
                 var customMessagePacket = MapMessageSetToCustomMessagePacket(messageSet.Messages.Where(
-                    x => x.MessageState == MessageState.Active && x.MessageType == MessageType.Custom).ToList());
+                    x => x.MessageState == MessageState.Active && x.MessageType == MessageType.CustomMessage).ToList());
 
                 // The cast assumes Encode returns a List<byte>. Any other type throws here and is
                 // handled by the outer catch.
