@@ -1,3 +1,4 @@
+using Encore.BL.Facades;
 using Encore.DataContainers;
 using Encore.MediaController.Common;
 using Encore.SqlServer.Contract;
@@ -91,7 +92,7 @@ namespace Encore.Auditor
                     command.AddInParameter("@ReferenceID", SqlDbType.Int, referenceID);
                     command.AddInParameter("@PatientID", SqlDbType.Int, patientID);
                     command.AddInParameter("@Details", SqlDbType.NVarChar, details);
-                    command.AddInParameter("@Username", SqlDbType.NVarChar, BL.Facades.SecurityFacade.CurrentIdentity.Name);
+                    command.AddInParameter("@Username", SqlDbType.NVarChar, SecurityFacade.CurrentIdentity.Name);
                     database.ExecuteNonQuery(command);
                 }
             }
