@@ -8,6 +8,9 @@ using System.Collections.Generic;
 using System.Security.Principal;
 using System.Threading;
 
+// The database tests share tables, so test classes run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Encore.PatientDeviceMessage.Tests
 {
     /// <summary>
