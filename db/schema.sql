@@ -22,17 +22,21 @@ INSERT INTO Country (NumericCode, Name, DateFormatID) VALUES
     (276, 'Germany', 1),
     (752, 'Sweden', 2);
 
--- Companies and patients are made by other parts of the product.
+-- Companies, users and patients are made by other parts of the product.
 CREATE TABLE Company (
     CompanyID SMALLINT AUTO_INCREMENT PRIMARY KEY,
     Name VARCHAR(100) NOT NULL,
     NumericCode SMALLINT NOT NULL REFERENCES Country (NumericCode)
 );
 
+CREATE TABLE User (
+    UserID INT AUTO_INCREMENT PRIMARY KEY,
+    OfficeID INT NOT NULL
+);
+
 CREATE TABLE Patient (
     PatientID INT AUTO_INCREMENT PRIMARY KEY,
-    CompanyID SMALLINT NOT NULL REFERENCES Company (CompanyID),
-    OfficeID INT NOT NULL
+    CompanyID SMALLINT NOT NULL REFERENCES Company (CompanyID)
 );
 
 CREATE TABLE Interaction (
@@ -102,9 +106,14 @@ BEGIN
         AND m.ModemQueueTypeID = ModemQueueTypeID;
 END //
 
-CREATE PROCEDURE GetPatient(IN PatientID INT, OUT CompanyID INT, OUT OfficeID INT)
+CREATE PROCEDURE GetPatient(IN PatientID INT, OUT CompanyID INT)
 BEGIN
-    SELECT p.CompanyID, p.OfficeID INTO CompanyID, OfficeID FROM Patient p WHERE p.PatientID = PatientID;
+    SELECT p.CompanyID INTO CompanyID FROM Patient p WHERE p.PatientID = PatientID;
+END //
+
+CREATE PROCEDURE GetUser(IN UserID INT, OUT OfficeID INT)
+BEGIN
+    SELECT u.OfficeID INTO OfficeID FROM User u WHERE u.UserID = UserID;
 END //
 
 CREATE PROCEDURE GetCountryDateFormatByCompany(IN CompanyID INT, OUT DateFormatID INT)

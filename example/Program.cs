@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Security.Principal;
 using System.Threading;
 
-// A patient and its company are made by other parts of the product; here they are inserted directly.
+// A user, a patient and its company are made by other parts of the product; here they are inserted directly.
 long Insert(string sql, int value)
 {
     using var connection = new MySqlConnection(SqlDatabase.ConnectionString);
@@ -22,10 +22,11 @@ long Insert(string sql, int value)
 
 const int Germany = 276;
 var companyID = (int)Insert("INSERT INTO Company (Name, NumericCode) VALUES ('Example clinic', @value)", Germany);
-var patientID = (int)Insert("INSERT INTO Patient (CompanyID, OfficeID) VALUES (@value, 1)", companyID);
+var userID = (int)Insert("INSERT INTO User (OfficeID) VALUES (@value)", 1);
+var patientID = (int)Insert("INSERT INTO Patient (CompanyID) VALUES (@value)", companyID);
 
 // Sign-in belongs to the host program: it sets the thread's principal.
-Thread.CurrentPrincipal = new GenericPrincipal(new EncoreIdentity("example.user", 1, companyID), null);
+Thread.CurrentPrincipal = new GenericPrincipal(new EncoreIdentity("example.user", userID, companyID), null);
 
 var messages = new List<Message>
 {

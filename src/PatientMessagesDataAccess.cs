@@ -857,6 +857,9 @@ namespace Encore.PatientDeviceMessage
         {
             try
             {
+                // Begin transaction
+                DBEncore.BeginTransaction();
+
                 // The interaction time is the clear date reported from the download, not the
                 // current time.
                 MessagesClearedOnDeviceInteraction nextInteraction = new MessagesClearedOnDeviceInteraction()
@@ -892,6 +895,15 @@ namespace Encore.PatientDeviceMessage
                 // The record is saved under the current user's name, not a name passed in by the
                 // caller.
                 InsertPatientMessageID(newPatientMessageSet, serialNumber, Username);
+
+                // Commit transaction
+                DBEncore.CommitTransaction();
+            }
+            catch (System.Exception)
+            {
+                // A failed step leaves no interaction, deletion or record of this clear behind.
+                DBEncore.RollbackTransaction();
+                throw;
             }
             finally
             {

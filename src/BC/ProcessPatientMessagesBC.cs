@@ -144,7 +144,7 @@ namespace Encore.PatientDeviceMessage.BC
                     //Audit the status update
                     AuditBL.LogAudit(UserAction.PatientMessageDelivery,
                         PatientManagementFacade.GetPatientCompanyID(messageSet.MessageInteraction.PatientID),
-                        OfficeManagementFacade.GetOfficeIdByUserIdForAuditLogging(messageSet.MessageInteraction.PatientID),
+                        OfficeManagementFacade.GetOfficeIdByUserIdForAuditLogging(SecurityFacade.CurrentIdentity.UserID),
                         0,
                         messageSet.MessageInteraction.PatientID,
                         string.Empty);

@@ -25,19 +25,21 @@ namespace Encore.BL.Facades
     {
         public static int GetPatientCompanyID(int patientID)
         {
-            return GetPatientValue(patientID, "@CompanyID");
+            return GetValue("GetPatient", "@PatientID", patientID, "@CompanyID");
         }
 
-        internal static int GetPatientValue(int patientID, string outputName)
+        /// <summary>
+        /// Runs a procedure that takes one ID and returns one value.
+        /// </summary>
+        internal static int GetValue(string procedureName, string idName, int id, string outputName)
         {
             var database = new SqlDatabase();
             try
             {
-                using (ISqlCommandWrapper command = database.CreateCommand("GetPatient"))
+                using (ISqlCommandWrapper command = database.CreateCommand(procedureName))
                 {
-                    command.AddInParameter("@PatientID", SqlDbType.Int, patientID);
-                    command.AddOutParameter("@CompanyID", SqlDbType.Int);
-                    command.AddOutParameter("@OfficeID", SqlDbType.Int);
+                    command.AddInParameter(idName, SqlDbType.Int, id);
+                    command.AddOutParameter(outputName, SqlDbType.Int);
                     database.ExecuteNonQuery(command);
                     return Utility.GetSafeInt(command.GetParameterValue(outputName));
                 }
@@ -55,11 +57,11 @@ namespace Encore.BL.Facades
     public static class OfficeManagementFacade
     {
         /// <summary>
-        /// The office of the person given, as the patient table records it.
+        /// The office of the user given.
         /// </summary>
-        public static int GetOfficeIdByUserIdForAuditLogging(int personID)
+        public static int GetOfficeIdByUserIdForAuditLogging(int userID)
         {
-            return PatientManagementFacade.GetPatientValue(personID, "@OfficeID");
+            return PatientManagementFacade.GetValue("GetUser", "@UserID", userID, "@OfficeID");
         }
     }
 }

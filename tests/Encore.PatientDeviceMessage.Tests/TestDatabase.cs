@@ -21,13 +21,14 @@ namespace Encore.PatientDeviceMessage.Tests
         internal const int UserID = 42;
 
         /// <summary>
-        /// A new patient of a new company in the country given, with a user of that company signed in.
+        /// A new patient of a new company in the country given, with a user of that company, in office 7, signed in.
         /// </summary>
         internal static int NewPatient(int numericCode = 840)
         {
             var companyID = (int)Execute("INSERT INTO Company (Name, NumericCode) VALUES ('Test company', @value)", numericCode);
+            Execute("REPLACE INTO User (UserID, OfficeID) VALUES (@value, 7)", UserID);
             Thread.CurrentPrincipal = new GenericPrincipal(new EncoreIdentity("tester", UserID, companyID), null);
-            return (int)Execute("INSERT INTO Patient (CompanyID, OfficeID) VALUES (@value, 7)", companyID);
+            return (int)Execute("INSERT INTO Patient (CompanyID) VALUES (@value)", companyID);
         }
 
         internal static int CompanyID => ((EncoreIdentity)Thread.CurrentPrincipal.Identity).CompanyID;
