@@ -17,7 +17,7 @@ namespace Zentevik.Obtedex.TherapyDataContainers.DeviceMessaging
         /// </summary>
         public static uint DateTimeToCtimeStructure(DateTime value)
         {
-            return (uint)(value - new DateTime(1970, 1, 1)).TotalSeconds;
+            return (uint)(value - DateTime.UnixEpoch).TotalSeconds;
         }
     }
 

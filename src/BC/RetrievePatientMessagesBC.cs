@@ -120,7 +120,7 @@ namespace Encore.PatientDeviceMessage.BC
         internal DateTime CalculateExpectedEndDate(double epochValue, int recurrenceInterval, int recurrenceCount)
         {
             // The value is read as seconds since 1970-01-01 UTC, so the start date is in UTC.
-            var startEpochValue = new DateTime(1970, 01, 01, 0, 0, 0, DateTimeKind.Utc).AddSeconds(epochValue);
+            var startEpochValue = DateTime.UnixEpoch.AddSeconds(epochValue);
             return CalculateEndDate(startEpochValue, recurrenceInterval, recurrenceCount);
         }
 
@@ -174,9 +174,9 @@ namespace Encore.PatientDeviceMessage.BC
         /// <returns>Seconds value in EpochFormat</returns>
         internal double ConvertDateToEpoch(DateTime expectedEndDateTime)
         {
-            // The epoch here has an unspecified kind, so the input's kind is not taken into
-            // account and a local time is treated like UTC.
-            return (expectedEndDateTime - new DateTime(1970, 01, 01)).TotalSeconds;
+            // The subtraction does not take the input's kind into account, so a local time is
+            // treated like UTC.
+            return (expectedEndDateTime - DateTime.UnixEpoch).TotalSeconds;
         }
 
         /// <summary>
