@@ -750,7 +750,7 @@ namespace Encore.PatientDeviceMessage
                         row["EffectiveDate"] = message.EffectiveDate;
                     }
                     row["RecurrenceInterval"] = (int)message.RecurrenceInterval;
-                    row["RecurrenceCount"] = (int)message.RecurrenceCount;
+                    row["RecurrenceCount"] = message.RecurrenceCount;
                     tableMessage.Rows.Add(row);
                 }
                 using (ISqlCommandWrapper command = this.DBEncore.CreateCommand("[pdm].[InsertPatientMessageMapping]"))

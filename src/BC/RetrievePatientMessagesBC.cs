@@ -109,8 +109,7 @@ namespace Encore.PatientDeviceMessage.BC
         internal Contract.MessageInteraction GetPatientMessagesInteractionByPatient(int patientID)
         {
             var patientMessagesDataAccess = new PatientMessagesDataAccess();
-            var messageInteraction = patientMessagesDataAccess.GetPatientMessagesInteractionByPatient(patientID);
-            return messageInteraction;
+            return patientMessagesDataAccess.GetPatientMessagesInteractionByPatient(patientID);
         }
 
         /// <summary>

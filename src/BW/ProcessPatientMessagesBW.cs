@@ -76,8 +76,7 @@ namespace Encore.PatientDeviceMessage.BW
             var processMessagesBC = new ProcessPatientMessagesBC();
             // Keeping messages on the media after delivery turns off UseOnce for both written
             // settings. Failures come back as a status, not as exceptions.
-            var mediaStatus = processMessagesBC.SendMessagesToMedia(patientID, messageSet, mediaDescriptor, keepPrescriptionOnMediaAfterDelivery);
-            return mediaStatus;
+            return processMessagesBC.SendMessagesToMedia(patientID, messageSet, mediaDescriptor, keepPrescriptionOnMediaAfterDelivery);
         }
     }
 }
